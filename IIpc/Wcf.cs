@@ -23,7 +23,7 @@ namespace IIpc
     {
         public static readonly NetTcpBinding Binding = new NetTcpBinding(SecurityMode.None);
 
-        // appSettings ServerAddress: where this process listens; ClientAddress: where the other one does
+        // ServerAddress: where this process listens; ClientAddress: where the other one does
         public static string Address(string key, string name)
         {
             return ConfigurationManager.AppSettings[key] + name;
@@ -32,11 +32,7 @@ namespace IIpc
 
     public class ParamReceivedEventArgs : EventArgs
     {
-        public string InstallPath { get; set; }
-        public string TempStoragePath { get; set; }
-        public string DownloadFile { get; set; }
-        public string KcomPath { get; set; }
-        public string Param { get; set; }
+        public string InstallPath, TempStoragePath, DownloadFile, KcomPath, Param;
     }
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
