@@ -1,17 +1,21 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Threading;
 using Xunit;
 
 namespace CybeZo.Tests
 {
     public class UpdaterTests
     {
-        private static string output;
+        private static readonly string bin = AppDomain.CurrentDomain.BaseDirectory + "/";
+        private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        private string output;
 
-        private static int Run(string exe, string args)
+        private int Run(string exe, string args)
         {
-            var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe), args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            var info = new ProcessStartInfo(bin + exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
             using (var process = Process.Start(info))
             {
                 process.StandardInput.Close();
@@ -19,6 +23,11 @@ namespace CybeZo.Tests
                 process.WaitForExit();
                 return process.ExitCode;
             }
+        }
+
+        private int Update(string zip)
+        {
+            return Run("MainStub.exe", string.Format("{0}Updater.exe demo {1}/app {1}/store {1}/{2} /usr/bin/touch {1}/started", bin, dir, zip));
         }
 
         [Fact]
@@ -32,6 +41,30 @@ namespace CybeZo.Tests
         {
             Assert.Equal(1, Run("Updater.exe", "demo"));
             Assert.Contains("Connection refused", output);
+        }
+
+        [Fact]
+        public void UpdateCopiesTheZipOverTheInstallFolderAndStartsTheProgram()
+        {
+            Directory.CreateDirectory(dir + "/zip/sub");
+            Directory.CreateDirectory(dir + "/app");
+            File.WriteAllText(dir + "/zip/a.txt", "new");
+            File.WriteAllText(dir + "/zip/sub/b.txt", "b");
+            File.WriteAllText(dir + "/app/a.txt", "old");
+            ZipFile.CreateFromDirectory(dir + "/zip", dir + "/update.zip");
+            Assert.Equal(0, Update("update.zip"));
+            Assert.Equal("new", File.ReadAllText(dir + "/app/a.txt"));
+            Assert.Equal("b", File.ReadAllText(dir + "/app/sub/b.txt"));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(dir + "/started"), 5000));
+        }
+
+        [Fact]
+        public void UpdateWithoutZipCopiesAndStartsNothing()
+        {
+            Assert.Equal(0, Update("missing.zip"));
+            Assert.Contains("missing.zip", output);
+            Thread.Sleep(500);
+            Assert.Empty(Directory.GetFileSystemEntries(dir));
         }
     }
 }
