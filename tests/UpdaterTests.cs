@@ -56,6 +56,10 @@ namespace CybeZo.Tests
             Assert.Equal("new", File.ReadAllText(dir + "/app/a.txt"));
             Assert.Equal("b", File.ReadAllText(dir + "/app/sub/b.txt"));
             Assert.True(SpinWait.SpinUntil(() => File.Exists(dir + "/started"), 5000));
+            var log = File.ReadAllText(bin + "updater.log");
+            Assert.Contains(string.Format("ParamReceived : {0}/app , {0}/store , {0}/update.zip, /usr/bin/touch , {0}/started", dir), log);
+            Assert.Contains("Copy - " + dir + "/app/a.txt", log);
+            Assert.Contains("Copy - " + dir + "/app/sub/b.txt", log);
         }
 
         [Fact]
