@@ -19,6 +19,8 @@ namespace CybeZo
 
         private delegate bool SetConsoleCtrlEventHandler(CtrlType sig);
 
+        private static SetConsoleCtrlEventHandler ctrlHandler = new SetConsoleCtrlEventHandler(Handler);
+
         static bool IsUpdate = false;
 
         private enum CtrlType
@@ -40,7 +42,7 @@ namespace CybeZo
         {
             try
             {
-                SetConsoleCtrlHandler(new SetConsoleCtrlEventHandler(Handler), true);
+                SetConsoleCtrlHandler(ctrlHandler, true);
             }
             catch (Exception e)
             {
@@ -109,6 +111,10 @@ namespace CybeZo
             try
             {
                 var extractPath = Path.Combine(tempStoragePath, "Extract");
+                if (Directory.Exists(extractPath))
+                {
+                    Directory.Delete(extractPath, true);
+                }
 
                 ZipFile.ExtractToDirectory(downloadFile, extractPath);
 
@@ -135,7 +141,7 @@ namespace CybeZo
                     logger.Error("ExtractFile Error InnerException", e.InnerException);
                     Console.WriteLine(e.InnerException.ToString());
                 }
-                Environment.Exit(0);
+                Environment.Exit(1);
             }
             finally
             {

@@ -46,12 +46,12 @@ namespace CybeZo.Tests
         [Fact]
         public void UpdateCopiesTheZipOverTheInstallFolderAndStartsTheProgram()
         {
-            Directory.CreateDirectory(dir + "/zip/sub");
+            Directory.CreateDirectory(dir + "/store/Extract/sub");
             Directory.CreateDirectory(dir + "/app");
-            File.WriteAllText(dir + "/zip/a.txt", "new");
-            File.WriteAllText(dir + "/zip/sub/b.txt", "b");
+            File.WriteAllText(dir + "/store/Extract/a.txt", "new");
+            File.WriteAllText(dir + "/store/Extract/sub/b.txt", "b");
             File.WriteAllText(dir + "/app/a.txt", "old");
-            ZipFile.CreateFromDirectory(dir + "/zip", dir + "/update.zip");
+            ZipFile.CreateFromDirectory(dir + "/store/Extract", dir + "/update.zip");
             Assert.Equal(0, Update("update.zip"));
             Assert.Equal("new", File.ReadAllText(dir + "/app/a.txt"));
             Assert.Equal("b", File.ReadAllText(dir + "/app/sub/b.txt"));
@@ -65,7 +65,7 @@ namespace CybeZo.Tests
         [Fact]
         public void UpdateWithoutZipCopiesAndStartsNothing()
         {
-            Assert.Equal(0, Update("missing.zip"));
+            Assert.Equal(1, Update("missing.zip"));
             Assert.Contains("missing.zip", output);
             Thread.Sleep(500);
             Assert.Empty(Directory.GetFileSystemEntries(dir));
