@@ -126,7 +126,7 @@ namespace CybeZo
                     {
                         Directory.CreateDirectory(dirPath);
                     }
-                    File.Copy(path, destinationPath, FileExits(destinationPath));
+                    File.Copy(path, destinationPath, FileExists(destinationPath));
                     logger.Info("Copy - " + destinationPath);
                     Console.WriteLine("Copy - " + destinationPath);
                 }
@@ -150,7 +150,7 @@ namespace CybeZo
             }
         }
 
-        private static bool FileExits(string fileName)
+        private static bool FileExists(string fileName)
         {
             try
             {
